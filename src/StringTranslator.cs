@@ -110,7 +110,7 @@ namespace SSRSTranslator
                         translations
                             [language.ToLower()]
                             [row["Name"].ToString()] =
-                            row[language + "Name"].ToString();
+                            row[language + "Name"] as string;
                     }
                 }
                 }
