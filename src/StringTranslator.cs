@@ -61,13 +61,13 @@ namespace SSRSTranslator
             p.Assert();
             var cs = ConfigurationManager.ConnectionStrings;
             if (cs == null) throw new Exception("Zero error access to connection string");
-            var cs1 = ConfigurationManager.ConnectionStrings["PRIZConnectionString"];
-            if (cs1 == null) throw new Exception("First error access to connection string");
+            var entry = ConfigurationManager.ConnectionStrings["PRIZConnectionString"];
+            if (entry == null) throw new Exception("First error access to connection string");
             // A missing entry is caught by the check above, so this second lookup does not return
             // null.
-            var cs2 = ConfigurationManager.ConnectionStrings["PRIZConnectionString"].ConnectionString;
-            if (cs2 == null) throw new Exception("Second error access to connection string");
-            SqlConnection connection = new SqlConnection(cs2);
+            var connectionString = ConfigurationManager.ConnectionStrings["PRIZConnectionString"].ConnectionString;
+            if (connectionString == null) throw new Exception("Second error access to connection string");
+            SqlConnection connection = new SqlConnection(connectionString);
             connection.Open();
             try
             {
@@ -78,14 +78,14 @@ namespace SSRSTranslator
                 using (SqlCommand command = connection.CreateCommand())
                 {
                 command.CommandText = "select * from MetaTranslation";
-                DataTable table1 = new DataTable();
+                DataTable table = new DataTable();
                 using (SqlDataReader reader = command.ExecuteReader())
                 {
-                    table1.Load(reader);
+                    table.Load(reader);
                     reader.Close();
                 }
                 List<string> languages = new List<string>();
-                foreach (DataColumn column in table1.Columns)
+                foreach (DataColumn column in table.Columns)
                 {
                     // A column named "xxName" with a non-empty prefix becomes language "xx"; the
                     // plain "Name" column (index 0) and columns without "Name" are skipped.
@@ -101,7 +101,7 @@ namespace SSRSTranslator
                           new Dictionary<string, string>();
                     }
                 }
-                foreach (DataRow row in table1.Rows)
+                foreach (DataRow row in table.Rows)
                 {
                     foreach (string language in languages)
                     {
